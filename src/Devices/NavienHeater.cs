@@ -1,0 +1,587 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+using SOLNOTEC.BaseClass;
+using SOLNOTEC.License;
+
+using Newtonsoft.Json.Linq;
+
+namespace SOLNOTEC.Devices
+{
+    /// <summary>
+    /// Wraps one channel of a Navien unit as an appliance; describe() builds the settings from
+    /// configuration data and apply() fills in live state.
+    /// </summary>
+    public class NavienHeater : SOLNOTECApplianceDevice
+    {
+        private readonly SOLNOTECNavien account;
+
+        public const string cPower = "power";
+        public const string cTemperature = "temperature";
+        public const string cHotButton = "hotButton";
+        public const string cHeat = "heat";
+        public const string cHeatTemp = "heatTemperature";
+        public const string cAlertError = "Error";
+
+        private string error = String.Empty;
+        private bool scheduled;
+        private bool override_;
+        private NavienUnit unit_;
+        private int channel_;
+        private int unitCount_ = 1;
+        private int unitType_;
+        private double setPoint_;
+        private double inlet_;
+        private double flow_;
+        private double gas_;
+        private bool hasHotButton_;
+
+        public NavienUnit unit => unit_;
+        private void _unit(NavienUnit b) => unit_ = b;
+
+        public int channel => channel_;
+        private void _channel(int b) => channel_ = b;
+
+        public int unitCount => unitCount_;
+        private void _unitCount(int b) => unitCount_ = b;
+
+        public int unitType => unitType_;
+        private void _unitType(int b) => unitType_ = b;
+
+        public double setPoint => setPoint_;
+        private void _setPoint(double b) => setPoint_ = b;
+
+        public double inlet => inlet_;
+        private void _inlet(double b) => inlet_ = b;
+
+        public double flow => flow_;
+        private void _flow(double b) => flow_ = b;
+
+        public double gas => gas_;
+        private void _gas(double b) => gas_ = b;
+
+        public bool hasHotButton => hasHotButton_;
+        private void _hasHotButton(bool b) => hasHotButton_ = b;
+
+
+        public NavienHeater(SOLNOTECNavien    account, 
+                            NavienUnit     unit, 
+                            int            channel, 
+                            string         id)
+        {
+            this.account = account;
+            this._unit(unit);
+            this._channel(channel);
+
+            base.ID        = id;
+            base.Name      = unit.name;
+            base.Manufacturer = "Navien";
+            base.Model = "Navilink";
+            base.SerialNumber = unit.mac;
+            base.applianceType = "Navilink";
+
+            base.hasTemperature = true;
+
+            base.alerts.Add(NavienHeater.cAlertError);
+            base.settings.Add(new SOLNOTECApplianceSetting
+            {
+                id = NavienHeater.cPower,
+                name = Props.Power
+            });
+        }
+
+        #region Helper methods
+
+        /// <summary>
+        /// Model type codes 49, 50 and 54 report temperatures on the half-degree Celsius scale even
+        /// when the account is set to Fahrenheit.
+        /// </summary>
+        private bool sCelsiusDisplay()
+        {
+            return this.isCelsius || this.unit.modelTypeCode == 49 || this.unit.modelTypeCode == 50 || this.unit.modelTypeCode == 54;
+        }
+
+        /// <summary>
+        /// Converts a raw device value to display units; raw values on the Celsius scale count half
+        /// degrees, so a raw 120 is 60 C, or 140 F after conversion.
+        /// </summary>
+        private double sCelsiusWhole(double value)
+        {
+            if (this.isCelsius)
+            {
+                return value / 2;
+            }
+
+            if (this.sCelsiusDisplay())
+            {
+                // Raw half-degree Celsius converted to whole Fahrenheit: 90 becomes 45 C, which
+                // rounds to 113 F.
+                return Math.Round(value / 2 * 9/5 + 32);
+            }
+
+            return value;
+        }
+
+        /// <summary>
+        /// Inverse of sCelsiusWhole, producing the raw integer the device expects: 60 C becomes
+        /// 120, and on a Celsius-display model 140 F becomes 120.
+        /// </summary>
+        private int sCelsiusHalf(double value)
+        {
+            if (this.isCelsius)
+            {
+                return (int)Math.Round(value * 2);
+            }
+
+            if (this.sCelsiusDisplay())
+            {
+                return (int)Math.Round((value - 32) * 5/9 * 2);
+            }
+
+            return (int)Math.Round(value);
+        }
+
+        /// <summary>
+        /// Snaps a setpoint to the step size allowed for this unit type, and the step can grow with
+        /// the value; for example, a Fahrenheit value of 133 on the default branch uses a step of 5
+        /// and becomes 135.
+        /// </summary>
+        private double sRound(double value)
+        {
+            double increment;
+
+            if (this.sIsScaledTwo() || this.unitType == 11 || this.unitType == 12)
+            {
+                increment = this.isCelsius ? (this.sIsScaledTwo() ? 1 : 0.5) : 1;
+            }
+            else if (this.unitType == 2)
+            {
+                increment = this.isCelsius ? (value < 50 ? 1 : 2) : (value < 120 ? 1 : 5);
+            }
+            else if (this.unitType == 9 || this.unitType == 10)
+            {
+                increment = this.isCelsius ? 0.5 : 1;
+            }
+            else
+            {
+                increment = this.isCelsius ? (value < 50 ? 0.5 : (value < 60 ? 2 : 5)) : (value < 120 ? 1 : (value < 140 ? 5 : 10));
+            }
+
+            // The value is divided, rounded and multiplied back, so the result is always a whole
+            // multiple of the increment.
+            return Math.Round(value / increment) * increment;
+        }
+
+        private bool sIsScaledTwo()
+        {
+            // Unit types in this set send flow values scaled differently and are given
+            // whole-degree Celsius steps in sRound.
+            return this.unitType == 6 || this.unitType == 7 || this.unitType == 8 || this.unitType == 13 || this.unitType == 14 || this.unitType == 15 || this.unitType == 16 || this.unitType == 17 || this.unitType >= 20;
+        }
+
+        private bool sIsTwoStage()
+        {
+            return this.unitType == 3 || this.unitType == 5 || this.unitType == 16 || this.unitType == 17;
+        }
+        
+        private bool sIsCombi()
+        {
+            return this.unitType == 2 || this.unitType == 8 || this.unitType == 13;
+        }
+
+        private SOLNOTECApplianceSetting sSetting(string id)
+        {
+            return settings.FirstOrDefault(s => s.id == id);
+        }
+
+        /// <summary>
+        /// Creates the setting on first use and refreshes its range, step and units on every call,
+        /// so a later describe() can change the limits without adding a duplicate.
+        /// </summary>
+        private SOLNOTECApplianceSetting sAddTemperatureSetting(string id, string name, double min, double max)
+        {
+            var setting = this.sSetting(id);
+            if (setting == null)
+            {
+                setting = new SOLNOTECApplianceSetting
+                {
+                    id = id,
+                    name = name,
+                    isNumber = true,
+                };
+                base.settings.Add(setting);
+            }
+            // Min and max are ordered here because the reported minimum can come out larger than
+            // the maximum.
+            setting.min = Math.Min(min, max);
+            setting.max = Math.Max(min, max);
+            setting.step = this.isCelsius ? 0.5 : 1;
+            setting.units = this.isCelsius ? ProsCelsius.Celsius : ProsCelsius.Farenheit;
+            return setting;
+        }
+
+        private static string sModelForCode(int code)
+        {
+            switch (code)
+            {
+                case 1:
+                case 4:
+                    return "SpaceSaver NPE";
+                case 2:
+                    return "High Efficiency CE";
+                case 3:
+                case 5:
+                    return "Combi or WH NPE";
+                case 6:
+                case 7:
+                    return "Condensing NPE";
+                case 8:
+                    return "Condensing NCB";
+                case 9:
+                case 10:
+                    return "CB-Pro UP/CP";
+                case 11:
+                case 12:
+                    return "ModBlue Admin UP/CP";
+                case 13:
+                    return "Condensing NCT";
+                case 14:
+                case 15:
+                    return "Indirect tank NPN";
+                case 16:
+                case 17:
+                    return "Tankless NFC";
+                case 20:
+                case 21:
+                    return "Core C, BC or A";
+                case 22:
+                    return "Core UT6 or BU6";
+                case 24:
+                case 25:
+                    return "Core UT";
+                case 28:
+                case 29:
+                    return "Core S or BS";
+                default:
+                    return "Navilink";
+            }
+        }
+
+        /// <summary>
+        /// This snapshot of the visible state is compared before and after describe() and apply()
+        /// to decide whether anything changed.
+        /// </summary>
+        private string sPayload()
+        {
+            return $"{this} {string.Join(", ", this.settings.Select(s => $"{s.id}: {s.description}"))} {string.Join(", ", this.details)}, {this.Name} {this.Model}";
+        }
+
+        #endregion
+        #region DEVICE API
+
+        public bool describe(JObject js)
+        {
+            onConsole?.Invoke($"Preparing HEATER \"{this.Name}\" for describing...");
+            if (js == null)
+            {
+                return false;
+            }
+
+            string last = this.sPayload();
+            // A missing tempScale defaults to 2, which means Fahrenheit; it must be read before
+            // any temperature is converted below.
+            this.isCelsius = SOLNOTECNavien.sInt(js["tempScale"], 2) == 1;
+            // The unit count is held at one or more even when the reported value is zero or
+            // negative.
+            _unitCount(Math.Max(1, SOLNOTECNavien.sInt(js["unitCount"], 1)));
+
+            if (js["unitType"] != null)
+            {
+                _unitType(SOLNOTECNavien.sInt(js["unitType"]));
+            }
+            this.Model = NavienHeater.sModelForCode(this.unitType);
+            this.Name = this.unit.channels.Count > 1 ? $"{this.unit.name} {this.channel}" : this.unit.name;
+
+            this.scheduled = SOLNOTECNavien.sInt(js["onDemandUse"], 2) == 1;
+            this.override_ = SOLNOTECNavien.sInt(js["operationMode"]) == 3;
+            var modulation = SOLNOTECNavien.sInt(js["modulationUse"]);
+            var setPointMaximum_ = SOLNOTECNavien.sInt(js["setPointMaximum"]);
+            // Two-stage units and a zero maximum get no setpoint setting at all.
+            if (!this.sIsTwoStage() && setPointMaximum_ > 0)
+            {
+                var setPointMaximum = this.sCelsiusWhole(setPointMaximum_);
+                if (!this.sIsScaledTwo())
+                {
+                    // When the setpoint limit is on, the maximum is held at 43 C or 110 F;
+                    // otherwise, unless operationRange is 1, it is held at 60 C or 140 F.
+                    if (SOLNOTECNavien.sInt(js["setPointLimitUse"], 2) == 1)
+                    {
+                        setPointMaximum = Math.Min(setPointMaximum, this.isCelsius ? 43 : 110);
+                    }
+                    else if (SOLNOTECNavien.sInt(js["operationRange"]) != 1)
+                    {
+                        setPointMaximum = Math.Min(setPointMaximum, this.isCelsius ? 60 : 140);
+                    }
+                }
+
+                this.sAddTemperatureSetting(
+                    NavienHeater.cTemperature,
+                    Props.Temperature,
+                    this.sCelsiusWhole(modulation),
+                    setPointMaximum).enabled = !scheduled;
+            }
+            var setPointMinimum = SOLNOTECNavien.sInt(js["setPointMinimum"]);
+            var shelfTemperature_ = SOLNOTECNavien.sInt(js["shelfTemperature"]);
+            // Space-heating settings apply only when a shelf temperature is reported and the unit
+            // type isn't one of the water-heater-only types listed.
+            if (shelfTemperature_ > 0 &&
+                this.unitType != 1 &&
+                this.unitType != 4 &&
+                this.unitType != 9 &&
+                this.unitType != 10 &&
+                this.unitType != 11 &&
+                this.unitType != 12)
+            {
+                if (this.sIsCombi() && this.sSetting(cHotButton) == null)
+                {
+                    settings.Add(new SOLNOTECApplianceSetting
+                    {
+                        id = NavienHeater.cHotButton,
+                        name = Props.HotButton
+                    });
+                }
+
+                this.sAddTemperatureSetting(
+                    NavienHeater.cHeatTemp,
+                    Props.HeatTemperature,
+                    this.sCelsiusWhole(setPointMinimum),
+                    this.sCelsiusWhole(shelfTemperature_)).enabled = !override_ && !scheduled;
+            }
+
+            var recirculationUse = SOLNOTECNavien.sInt(js["recirculationUse"]);
+            if (recirculationUse == 1 &&
+                this.sSetting(NavienHeater.cHeat) == null)
+            {
+                settings.Add(new SOLNOTECApplianceSetting
+                {
+                    id = NavienHeater.cHeat,
+                    name = Props.Heat
+                });
+            }
+
+            // hasHotButton follows recirculation support, not whether the hot-button setting
+            // exists.
+            this._hasHotButton(recirculationUse == 1);
+            return last != this.sPayload();
+        }
+
+        public bool apply(JObject js)
+        {
+            onConsole?.Invoke($"Preparing HEATER \"{this.Name}\" for applying...");
+            if (js == null)
+            {
+                return false;
+            }
+
+            string last = this.sPayload();
+            lastSeen = DateTime.Now;
+            isAvailable = true;
+
+            if (js["unitType"] != null)
+            {
+                _unitType(SOLNOTECNavien.sInt(js["unitType"]));
+            }
+            this.Model = NavienHeater.sModelForCode(this.unitType);
+
+            // "operationBusy" decides power state, status and the power setting together.
+            var heating = SOLNOTECNavien.sInt(js["operationBusy"]) == 1;
+            isOn = heating;
+            this._setPoint(this.sCelsiusWhole(SOLNOTECNavien.sInt(js["setTemperature"])));
+
+            var count = 0;
+            string errorCode = String.Empty;
+            double outletTotal = 0;
+            double flowTotal = 0;
+            double inletTotal = 0;
+            double setPointTotal = 0;
+            double hotShelfTotal = 0;
+            double coolShelfTotal = 0;
+            // Readings from each cascaded unit are summed and later averaged by count; the first
+            // non-zero error code found is kept.
+            if (js["unitInfo"]?["unitStatusList"] is JArray unitStatusList)
+            {
+                foreach (var value2 in unitStatusList.OfType<JObject>())
+                {
+                    outletTotal += SOLNOTECNavien.sInt(value2["outTemperature"]);
+                    flowTotal += SOLNOTECNavien.sInt(value2["flowRate"]);
+                    inletTotal += SOLNOTECNavien.sInt(value2["inTemperature"]);
+                    setPointTotal += SOLNOTECNavien.sInt(value2["setTemperature"]);
+                    hotShelfTotal += SOLNOTECNavien.sInt(value2["setPointLimitTemperature"]);
+                    coolShelfTotal += SOLNOTECNavien.sInt(value2["setPointMinimumTemperature"]);
+                    count++;
+
+                    var sError = SOLNOTECNavien.sInt(value2["errorCode"]);
+                    if (sError != 0 && errorCode.Length == 0)
+                    {
+                        errorCode = sError.ToString();
+                    }
+                }
+            }
+
+            // With no per-unit list, the top-level fields stand in as a single unit, and count
+            // becomes 1 so the divisions below can't divide by zero.
+            if (count == 0)
+            {
+                inletTotal = SOLNOTECNavien.sInt(js["outTemperature"]);
+                setPointTotal = SOLNOTECNavien.sInt(js["setTemperature"]);
+                hotShelfTotal = SOLNOTECNavien.sInt(js["setPointLimitTemperature"]);
+                coolShelfTotal = SOLNOTECNavien.sInt(js["setPointMinimumTemperature"]);
+                count = 1;
+            }
+
+            this.temperature = this.sCelsiusWhole(Math.Round(inletTotal / count));
+            this._inlet(this.sCelsiusWhole(Math.Round(setPointTotal / count)));
+
+            var scaleTwo = this.unitType == 6 || this.unitType == 7 || this.unitType == 8 || this.unitType == 13 || this.unitType == 14 || this.unitType == 15 || this.unitType >= 20;
+            // Scaled unit types report flow in tenths, so the value is multiplied by 10 before the
+            // gas-use conversion.
+            var flowTotal_ = flowTotal * (scaleTwo ? 10 : 1);
+            // 37.85 turns tenths of a litre per minute into gallons per minute: 378.5 becomes
+            // 10.0.
+            this._flow(Math.Round(this.isCelsius ? outletTotal / 10 : outletTotal / 37.85, 1));
+            this._gas(Math.Round(this.isCelsius ? flowTotal_ : (flowTotal_ * 3.968)));
+
+            // Any flow reading while busy counts as active; busy with no flow means space heating
+            // only.
+            status = !heating ? SOLNOTECApplianceStatus.idle : ((outletTotal > 0 || flowTotal > 0) ? SOLNOTECApplianceStatus.active : SOLNOTECApplianceStatus.heating);
+            statusText = !heating ? "Standby" : ((flowTotal > 0) ? Props.HotButton : (outletTotal > 0) ? "DHW" : "Call For Heat");
+            // The power setting is added in the constructor, so this lookup always finds it.
+            this.sSetting(cPower).isOn = heating;
+
+            var temperature = this.sSetting(cTemperature);
+            if (temperature != null)
+            {
+                temperature.value = this.setPoint;
+            }
+
+            var heat = this.sSetting(cHeat);
+            if (heat != null)
+            {
+                heat.isOn = SOLNOTECNavien.sInt(js["operationMode"]) == 1;
+            }
+
+            var hotButton = this.sSetting(cHotButton);
+            if (hotButton != null)
+            {
+                hotButton.isOn = SOLNOTECNavien.sInt(js["hotWaterSupply"]) == 1;
+            }
+
+            var heatTemp = this.sSetting(cHeatTemp);
+            if (heatTemp != null)
+            {
+                heatTemp.value = this.sCelsiusWhole(
+                    SOLNOTECNavien.sInt(js["heatSetTemperature"])
+                );
+            }
+
+            string unit;
+            unit = isCelsius ? ProsCelsius.Celsius : ProsCelsius.Farenheit;
+            var inlet_object = new List<string> {
+                $"{Props.InTemp}: {inlet.ToString("0.#", CultureInfo.InvariantCulture)}{unit}",
+                $"{Props.DhwFlow}: {flow.ToString("0.0", CultureInfo.InvariantCulture)} {(this.isCelsius ? Props.LPerMin : Props.GPerMin)}",
+                $"{Props.GasUsage}: {gas.ToString("0", CultureInfo.InvariantCulture)} {(this.isCelsius ? Props.CubicMetresPerHour : Props.CubicFeetPerHour)}"
+            };
+
+            var details = inlet_object;
+            if (heatTemp != null)
+            {
+                details.Add($"{Props.HeatOutTemp}: {this.sCelsiusWhole(Math.Round(hotShelfTotal / count)).ToString("0.#", CultureInfo.InvariantCulture)}{unit}");
+                details.Add($"{Props.CoolOutTemp}: {this.sCelsiusWhole(Math.Round(coolShelfTotal / count)).ToString("0.#", CultureInfo.InvariantCulture)}{unit}");
+            }
+
+            if (errorCode.Length > 0)
+            {
+                details.Add($"{Props.ErrorCode}: E{errorCode}");
+            }
+            this.details = details;
+
+            // An alert is raised only when a new non-empty error code appears, so a code that
+            // persists across polls doesn't raise it again.
+            if (errorCode.Length > 0 && errorCode != this.error)
+            {
+                lastAlert = NavienHeater.cAlertError;
+                lastAlertTime = DateTime.Now;
+            }
+            this.error = errorCode;
+
+            return this.sPayload() != last;
+        }
+
+        #endregion
+
+        #region Device API
+
+        public void offline()
+        {
+            onConsole?.Invoke($"Preparing HEATER \"{this.Name}\" for offline...");
+            isAvailable = false;
+            status = SOLNOTECApplianceStatus.offline;
+            statusText = Props.Offline;
+        }
+
+        public override void setSetting(string id, bool on)
+        {
+            onConsole?.Invoke($"Preparing HEATER \"{this.Name}\" to change setting \"{id}\" to {on}...");
+            if (id == NavienHeater.cPower)
+            {
+                account.changePower(this, on);
+                return;
+            }
+
+            if (id == NavienHeater.cHeat)
+            {
+                account.changeHot(this, on);
+                return;
+            }
+
+            if (id == NavienHeater.cHotButton)
+            {
+                account.changeHotButton(this, on);
+                return;
+            }
+        }
+
+        public override void setSettingValue(string id, double value)
+        {
+            onConsole?.Invoke($"Preparing HEATER \"{this.Name}\" to change setting \"{id}\" value {value}...");
+            if (id != NavienHeater.cTemperature && id != NavienHeater.cHeatTemp)
+            {
+                return;
+            }
+
+            // Disabled settings, for example during a schedule, silently ignore value changes.
+            var setting_ = this.sSetting(id);
+            if (setting_ == null || !setting_.enabled)
+            {
+                return;
+            }
+
+            var set = Math.Min(setting_.max, Math.Max(setting_.min, value));
+            if (id == NavienHeater.cTemperature)
+            {
+                // The value is clamped again after rounding because rounding can push it past the
+                // range, as 133 rounding up to 135 when the maximum is 134.
+                set = Math.Min(setting_.max, Math.Max(setting_.min, this.sRound(set)));
+                account.changeSetpoint(this, this.sCelsiusHalf(set));
+                return;
+            }
+
+            account.changeHotSetpoint(this, this.sCelsiusHalf(set));
+
+        }
+
+        #endregion
+    }
+}
