@@ -536,19 +536,19 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"Preparing HEATER \"{this.Name}\" to change setting \"{id}\" to {on}...");
             if (id == NavienHeater.cPower)
             {
-                account.changePower(this, on);
+                account.setPower(this, on);
                 return;
             }
 
             if (id == NavienHeater.cHeat)
             {
-                account.changeHot(this, on);
+                account.setOperation(this, on);
                 return;
             }
 
             if (id == NavienHeater.cHotButton)
             {
-                account.changeHotButton(this, on);
+                account.setRecirculation(this, on);
                 return;
             }
         }
@@ -574,11 +574,11 @@ namespace SOLNOTEC.Devices
                 // The value is clamped again after rounding because rounding can push it past the
                 // range, as 133 rounding up to 135 when the maximum is 134.
                 set = Math.Min(setting_.max, Math.Max(setting_.min, this.sRound(set)));
-                account.changeSetpoint(this, this.sCelsiusHalf(set));
+                account.setRecirculationTemp(this, this.sCelsiusHalf(set));
                 return;
             }
 
-            account.changeHotSetpoint(this, this.sCelsiusHalf(set));
+            account.setHeatTemp(this, this.sCelsiusHalf(set));
 
         }
 

@@ -17,8 +17,8 @@ namespace SOLNOTEC.Devices
     /// </summary>
     public class SOLNOTECNavien : SOLNOTEC.BaseClass.SOLNOTECBaseActions
     {
-        public const string cApiUrl = "https://nlus.naviensmartcontrol.com/api/v2/";
-        public const string cBroker    = "a1t30mldyslmuq-ats.iot.us-east-1.amazonaws.com";
+        public static string cApiUrl = "https://nlus.naviensmartcontrol.com/api/v2/";
+        public static string cBroker    = "a1t30mldyslmuq-ats.iot.us-east-1.amazonaws.com";
         public const string cRegion    = "us-east-1";
         public const string cMqttUser  = "?SDK=Android&Version=2.16.12";
 
@@ -202,8 +202,8 @@ namespace SOLNOTEC.Devices
                         NavienUnit unit = Units.FirstOrDefault(x => x.mac == mac);
                         if (unit == null) { unit = new NavienUnit { mac = mac }; Units.Add(unit); }
                         // A missing deviceType becomes 1 and a missing modelTypeCode becomes 0.
-                        unit.deviceType = toInt(info[@"deviceType"], 1);
-                        unit.modelTypeCode = toInt(info[@"modelTypeCode"], 0);
+                        unit.deviceType = sInt(info[@"deviceType"], 1);
+                        unit.modelTypeCode = sInt(info[@"modelTypeCode"], 0);
                         unit.homeSeq = (info[@"homeSeq"])?.ToString() ?? string.Empty;
                         unit.additionalValue = (info[@"additionalValue"])?.ToString() ?? string.Empty;
                         // If no statusInfo is given, the unit is named "Navien".
@@ -249,11 +249,12 @@ namespace SOLNOTEC.Devices
                     foreach (int channel in unit.channels.ToList()) requestUseType(unit, channel);
                 }
                 // Staleness limit in seconds: three polling periods plus 15. With the 30 s floor
-                // this is at least 105; with 60 s polling it is 195.
+                // this is at least 105; with 60 s polling it is 195. Heaters not seen within it
+                // are marked offline.
                 int stale = Math.Max(30, this.pollingSeconds) * 3 + 15;
                 List<NavienHeater> heaters;
                 lock (this.Devices) { heaters = this.Devices.Values.ToList(); }
-                foreach (NavienHeater heater in heaters.Where(d => d.isAlive(stale) && d.isAlive(60)))
+                foreach (NavienHeater heater in heaters.Where(d => !d.isAlive(stale)))
                 {
                     heater.offline();
                     if (this.onUpdate != null) this.onUpdate(heater);
@@ -496,7 +497,7 @@ namespace SOLNOTEC.Devices
                     // Only a useTypeInfo that reads as zero or less marks the unit's heaters
                     // offline. A missing value ends here, and so does one that is not a plain
                     // number, which reads as 1.
-                    if (info == null || toInt(info, 1) > 0) return;
+                    if (info == null || sInt(info, 1) > 0) return;
                     List<NavienHeater> gone;
                     lock (this.Devices)
                         gone = this.Devices.Values.Where(h => h.unit != null && h.unit.mac == deviceMac).ToList();
@@ -521,7 +522,7 @@ namespace SOLNOTEC.Devices
                 {
                     JArray channels = request[@"response"]?[@"channels"] as JArray;
                     if (channels == null) return;
-                    foreach (JObject entry in channels.OfType<JObject>()) describeChannel(unit, toInt(entry[@"channel"], 1), entry[@"values"] as JObject);
+                    foreach (JObject entry in channels.OfType<JObject>()) describeChannel(unit, sInt(entry[@"channel"], 1), entry[@"values"] as JObject);
                     // Marking the unit known stops Poll from sending InitReq to it again.
                     unit.known = true;
                     return;
@@ -532,7 +533,7 @@ namespace SOLNOTEC.Devices
                     if (response == null) return;
                     NavienHeater heater;
                     lock (this.Devices)
-                        this.Devices.TryGetValue(string.Format(@"{0}-{1}", unit.mac, toInt(response[@"channel"], 1)), out heater);
+                        this.Devices.TryGetValue(string.Format(@"{0}-{1}", unit.mac, sInt(response[@"channel"], 1)), out heater);
                     if (heater == null) return;
                     // An alert is raised only when apply moved the alert time forward, so the same
                     // alert is not sent twice.
@@ -551,7 +552,7 @@ namespace SOLNOTEC.Devices
             if (info == null) return;
             // A channel becomes a heater only when erFlag is positive or covFlag is non-zero;
             // other channels are ignored.
-            if (toInt(info[@"erFlag"], 0) <= 0 && toInt(info[@"covFlag"], 0) == 0) return;
+            if (sInt(info[@"erFlag"], 0) <= 0 && sInt(info[@"covFlag"], 0) == 0) return;
             string key = string.Format(@"{0}-{1}", unit.mac, channel);
             NavienHeater heater;
             lock (this.Devices) this.Devices.TryGetValue(key, out heater);
@@ -591,7 +592,7 @@ namespace SOLNOTEC.Devices
             catch { return 0; }
         }
 
-        internal static int toInt(JToken token, int fallback)
+        internal static int sInt(JToken token, int fallback = 0)
         {
             // Numbers are rounded to the nearest int with invariant culture. A null, missing or
             // unconvertible value gives the fallback.

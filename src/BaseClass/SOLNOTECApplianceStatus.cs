@@ -1,0 +1,10 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECApplianceStatus
+    {
+        idle,
+        active,
+        heating,
+        offline
+    }
+}
