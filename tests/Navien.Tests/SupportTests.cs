@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Net.Http;
-using System.Threading;
+using System.Threading.Tasks;
 using SOLNOTEC.License;
 using SOLNOTEC.SDK.Device;
 using SOLNOTEC.BaseClass;
@@ -13,7 +13,7 @@ namespace Navien.Tests
     public class SupportTests
     {
         [Fact]
-        public void Http_endpoint_hands_on_posted_bodies_and_refuses_a_taken_prefix()
+        public async Task Http_endpoint_hands_on_posted_bodies_and_refuses_a_taken_prefix()
         {
             string url = $"http://127.0.0.1:{Loopback.FreePort()}/hook/";
             using var endpoint = new SOLNOTECHttpCws { RemoveCRLF = true };
@@ -30,8 +30,8 @@ namespace Navien.Tests
 
             using (var client = new HttpClient())
             {
-                client.PostAsync(url, new StringContent("first\r\nline")).Result.EnsureSuccessStatusCode();
-                client.PostAsync(url, new StringContent("second")).Result.EnsureSuccessStatusCode();
+                (await client.PostAsync(url, new StringContent("first\r\nline"))).EnsureSuccessStatusCode();
+                (await client.PostAsync(url, new StringContent("second"))).EnsureSuccessStatusCode();
             }
             Assert.True(received.TryTake(out string first, 5000));
             Assert.True(received.TryTake(out string second, 5000));
@@ -40,7 +40,7 @@ namespace Navien.Tests
             endpoint.UnLink();
             Assert.False(endpoint.IsListening);
             using (var client = new HttpClient())
-                Assert.ThrowsAny<Exception>(() => client.PostAsync(url, new StringContent("late")).Result);
+                await Assert.ThrowsAnyAsync<HttpRequestException>(() => client.PostAsync(url, new StringContent("late")));
         }
 
         [Fact]
