@@ -308,6 +308,7 @@ namespace SOLNOTEC.Devices
             this.override_ = SOLNOTECNavien.sInt(js["operationMode"]) == 3;
             var modulation = SOLNOTECNavien.sInt(js["modulationUse"]);
             var setPointMaximum_ = SOLNOTECNavien.sInt(js["setPointMaximum"]);
+            var setPointMinimum = SOLNOTECNavien.sInt(js["setPointMinimum"]);
             // Two-stage units and a zero maximum get no setpoint setting at all.
             if (!this.sIsTwoStage() && setPointMaximum_ > 0)
             {
@@ -329,10 +330,9 @@ namespace SOLNOTEC.Devices
                 this.sAddTemperatureSetting(
                     NavienHeater.cTemperature,
                     Props.Temperature,
-                    this.sCelsiusWhole(modulation),
+                    this.sCelsiusWhole(setPointMinimum),
                     setPointMaximum).enabled = !scheduled;
             }
-            var setPointMinimum = SOLNOTECNavien.sInt(js["setPointMinimum"]);
             var shelfTemperature_ = SOLNOTECNavien.sInt(js["shelfTemperature"]);
             // Space-heating settings apply only when a shelf temperature is reported and the unit
             // type isn't one of the water-heater-only types listed.
@@ -434,15 +434,16 @@ namespace SOLNOTEC.Devices
             // becomes 1 so the divisions below can't divide by zero.
             if (count == 0)
             {
-                inletTotal = SOLNOTECNavien.sInt(js["outTemperature"]);
+                outletTotal = SOLNOTECNavien.sInt(js["outTemperature"]);
+                inletTotal = SOLNOTECNavien.sInt(js["inTemperature"]);
                 setPointTotal = SOLNOTECNavien.sInt(js["setTemperature"]);
                 hotShelfTotal = SOLNOTECNavien.sInt(js["setPointLimitTemperature"]);
                 coolShelfTotal = SOLNOTECNavien.sInt(js["setPointMinimumTemperature"]);
                 count = 1;
             }
 
-            this.temperature = this.sCelsiusWhole(Math.Round(inletTotal / count));
-            this._inlet(this.sCelsiusWhole(Math.Round(setPointTotal / count)));
+            this.temperature = this.sCelsiusWhole(Math.Round(outletTotal / count));
+            this._inlet(this.sCelsiusWhole(Math.Round(inletTotal / count)));
 
             var scaleTwo = this.unitType == 6 || this.unitType == 7 || this.unitType == 8 || this.unitType == 13 || this.unitType == 14 || this.unitType == 15 || this.unitType >= 20;
             // Scaled unit types report flow in tenths, so the value is multiplied by 10 before the
@@ -450,7 +451,7 @@ namespace SOLNOTEC.Devices
             var flowTotal_ = flowTotal * (scaleTwo ? 10 : 1);
             // 37.85 turns tenths of a litre per minute into gallons per minute: 378.5 becomes
             // 10.0.
-            this._flow(Math.Round(this.isCelsius ? outletTotal / 10 : outletTotal / 37.85, 1));
+            this._flow(Math.Round(this.isCelsius ? flowTotal / 10 : flowTotal / 37.85, 1));
             this._gas(Math.Round(this.isCelsius ? flowTotal_ : (flowTotal_ * 3.968)));
 
             // Any flow reading while busy counts as active; busy with no flow means space heating

@@ -509,7 +509,7 @@ namespace SOLNOTEC.Devices
                 string requestMac = (string)request[@"macAddress"] ?? string.Empty;
                 NavienUnit unit;
                 lock (this.Units)
-                    unit = this.Units.FirstOrDefault(u => u.mac == requestMac) ?? this.Units.FirstOrDefault(u => u.mac == topic.Split('/')[1]);
+                    unit = this.Units.FirstOrDefault(u => u.mac == requestMac) ?? this.Units.FirstOrDefault(u => u.mac == topic.Split('/')[2]);
                 if (unit == null) return;
                 if (topic.EndsWith(@"/FieldValueWriteRes"))
                 {

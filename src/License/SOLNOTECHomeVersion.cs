@@ -83,8 +83,7 @@ namespace SOLNOTEC.License
                     return;
                 }
 
-                // Groups 2 and 3 each capture a single digit, so a two-digit major or minor
-                // version is never read correctly by this pattern.
+                // Groups 2 and 3 capture the whole major and minor numbers.
                 SOLNOTECHomeVersion.major_ = int.Parse(match.Groups[2].Value);
                 SOLNOTECHomeVersion.minor_ = int.Parse(match.Groups[3].Value);
                 SOLNOTECHomeVersion.versionText = match.Groups[1].Value;
@@ -100,8 +99,7 @@ namespace SOLNOTEC.License
             onConsole?.Invoke($"Preparing HC VERSION to SMMATCH HC/HUB3/HUB4...");
             var match = Match.Empty;
             foreach (var prefix in new[] { "Neptune Core ", "Linear " }) {
-                // The unescaped "." matches any character between the major and minor digits.
-                match = Regex.Match(output ?? String.Empty, Regex.Escape(prefix) + @"((\d).(\d)[^\s]+)");
+                match = Regex.Match(output ?? String.Empty, Regex.Escape(prefix) + @"((\d+)\.(\d+)[^\s]*)");
                 if (match.Success)
                 {
                     break;

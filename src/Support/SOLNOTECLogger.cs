@@ -79,24 +79,28 @@ namespace SOLNOTEC.Support
         /// </summary>
         public void Reset()
         {
-            try
+            // Held against WriteEntry on the queue thread, so a reset never mixes with a write.
+            lock (syncRoot)
             {
-                if (!isFileLogging)
+                try
                 {
-                    logFile = null;
-                    return;
-                }
+                    if (!isFileLogging)
+                    {
+                        logFile = null;
+                        return;
+                    }
 
-                Directory.CreateDirectory(ai.hl(-1979851895));
-                string assemblyName = Assembly.GetExecutingAssembly().GetName()
-                    .Name;
-                // Pruning runs before the new file exists, leaving room for it within keepFiles.
-                PruneLogs(assemblyName);
-                logBytes = 0L;
-                logFile = new FileInfo(string.Format(ai.hl(-1979851807), ai.hl(-1979851895),
-                    assemblyName, DateTime.Now));
+                    Directory.CreateDirectory(ai.hl(-1979851895));
+                    string assemblyName = Assembly.GetExecutingAssembly().GetName()
+                        .Name;
+                    // Pruning runs before the new file exists, leaving room for it within keepFiles.
+                    PruneLogs(assemblyName);
+                    logBytes = 0L;
+                    logFile = new FileInfo(string.Format(ai.hl(-1979851807), ai.hl(-1979851895),
+                        assemblyName, DateTime.Now));
+                }
+                catch (Exception) { logFile = null; }
             }
-            catch (Exception) { logFile = null; }
         }
 
         public static bool isFileLogging
@@ -148,27 +152,30 @@ namespace SOLNOTEC.Support
 
         private void WriteEntry(string message)
         {
-            FileInfo info = logFile;
-            if (info != null)
+            lock (syncRoot)
             {
-                try
+                FileInfo info = logFile;
+                if (info != null)
                 {
-                    // On rollover the entry is written with a note and the file is dropped, so
-                    // writing stops until Reset runs again on a flag change; it does not start the
-                    // next file.
-                    bool       rollover = logBytes + message.Length + 2 >= maxFileBytes;
-                    using (StreamWriter writer = info.AppendText())
+                    try
                     {
-                        writer.WriteLine(rollover
-                            ? string.Format(ai.hl(-1979852680), message,
-                                maxFileBytes)
-                            : message);
-                    }
+                        // On rollover the entry is written with a note and the file is dropped, so
+                        // writing stops until Reset runs again on a flag change; it does not start the
+                        // next file.
+                        bool       rollover = logBytes + message.Length + 2 >= maxFileBytes;
+                        using (StreamWriter writer = info.AppendText())
+                        {
+                            writer.WriteLine(rollover
+                                ? string.Format(ai.hl(-1979852680), message,
+                                    maxFileBytes)
+                                : message);
+                        }
 
-                    logBytes += message.Length + 2;
-                    if (rollover) logFile = null;
+                        logBytes += message.Length + 2;
+                        if (rollover) logFile = null;
+                    }
+                    catch (Exception) { }
                 }
-                catch (Exception) { }
             }
 
             displayMessage?.Invoke(message);

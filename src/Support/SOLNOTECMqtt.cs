@@ -366,6 +366,10 @@ namespace SOLNOTEC.Support
             try
             {
                 var packets = new List<KeyValuePair<byte, byte[]>>();
+                // Bytes from a socket already replaced by a newer Link are ignored.
+                lock (syncRoot)
+                    if (!ReferenceEquals(client, ws))
+                        return;
                 lock (buffer)
                 {
                     buffer.Write(bytes, 0, bytes.Length);
@@ -445,10 +449,10 @@ namespace SOLNOTEC.Support
                         ready = true;
                         lastPong = DateTime.UtcNow;
                         pingTimer?.Dispose();
-                        // Pings every half keep-alive, never under 10 s, so at 60 the period is 30
-                        // s.
-                        pingTimer = new SOLNOTECTimer(t => Ping(ws),
-                            Math.Max(keepAlive, 10) / 2.0, true, false);
+                        // Pings every half keep-alive, never under 5 s, so at 60 the period is 30
+                        // s; a keep-alive of 0 turns pings off.
+                        pingTimer = keepAlive > 0 ? new SOLNOTECTimer(t => Ping(ws),
+                            Math.Max(keepAlive, 10) / 2.0, true, false) : null;
                     }
 
                     try

@@ -107,6 +107,23 @@ namespace Navien.Tests
         }
 
         [Fact]
+        public void A_keep_alive_of_0_sends_no_pings_and_keeps_the_link()
+        {
+            var ready = new ManualResetEventSlim();
+            mqtt.keepAlive = 0;
+            mqtt.onReady = ready.Set;
+
+            Accept();
+            Receive();
+            Send(0x20, 0x02, 0x00, 0x00);
+            Assert.True(ready.Wait(5000));
+
+            // Pings would start at 5 s; the link must still be up after that.
+            Thread.Sleep(6000);
+            Assert.True(mqtt.isReady);
+        }
+
+        [Fact]
         public void LinkAws_without_the_hidden_url_fails_through_close()
         {
             var closed = new ManualResetEventSlim();

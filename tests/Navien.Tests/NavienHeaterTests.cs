@@ -33,22 +33,22 @@ namespace Navien.Tests
         [Fact]
         public void Fahrenheit_combi_is_described_applied_and_written()
         {
-            NavienHeater heater = Heater(3, @"{ tempScale: 2, unitType: 2, modulationUse: 80, setPointMaximum: 182, setPointMinimum: 86,
+            NavienHeater heater = Heater(3, @"{ tempScale: 2, unitType: 2, modulationUse: 1, setPointMaximum: 182, setPointMinimum: 86,
                 shelfTemperature: 180, recirculationUse: 1 }");
 
             Assert.Equal(new[] { "power", "temperature", "hotButton", "heatTemperature", "heat" }, heater.settings.Select(s => s.id));
             SOLNOTECApplianceSetting temperature = Setting(heater, "temperature");
-            Assert.Equal((80.0, 140.0, 1.0, "°F", true), (temperature.min, temperature.max, temperature.step, temperature.units, temperature.enabled));
+            Assert.Equal((86.0, 140.0, 1.0, "°F", true), (temperature.min, temperature.max, temperature.step, temperature.units, temperature.enabled));
             Assert.Equal((86.0, 180.0), (Setting(heater, "heatTemperature").min, Setting(heater, "heatTemperature").max));
             Assert.Equal("High Efficiency CE", heater.Model);
 
             var state = JObject.Parse(@"{ operationBusy: 1, setTemperature: 120, operationMode: 1, hotWaterSupply: 1, heatSetTemperature: 150,
                 unitInfo: { unitStatusList: [
-                    { inTemperature: 118, setTemperature: 120, setPointLimitTemperature: 170, setPointMinimumTemperature: 100, errorCode: 0 },
-                    { inTemperature: 122, setTemperature: 120, setPointLimitTemperature: 170, setPointMinimumTemperature: 100, errorCode: 351 } ] } }");
+                    { outTemperature: 118, inTemperature: 60, flowRate: 25, setTemperature: 120, setPointLimitTemperature: 170, setPointMinimumTemperature: 100, errorCode: 0 },
+                    { outTemperature: 122, inTemperature: 64, flowRate: 35, setTemperature: 120, setPointLimitTemperature: 170, setPointMinimumTemperature: 100, errorCode: 351 } ] } }");
             Assert.True(heater.apply(state));
-            Assert.Equal((SOLNOTECApplianceStatus.heating, "Call For Heat", 120.0, true), (heater.status, heater.statusText, heater.temperature, heater.isOnline));
-            Assert.Equal(new[] { "Inlet Temperature: 120°F", "DHW Flow: 0.0 GPM", "Gas Usage: 0 ft³/h", "Heat Outlet Temperature: 170°F",
+            Assert.Equal((SOLNOTECApplianceStatus.active, "Hot Button", 120.0, true), (heater.status, heater.statusText, heater.temperature, heater.isOnline));
+            Assert.Equal(new[] { "Inlet Temperature: 62°F", "DHW Flow: 1.6 GPM", "Gas Usage: 238 ft³/h", "Heat Outlet Temperature: 170°F",
                 "Cool Outlet Temperature: 100°F", "Error Code: E351" }, heater.details);
             Assert.Equal(new[] { "on", "120°F", "on", "150°F", "on" }, heater.settings.Select(s => s.description));
             Assert.Equal("Error", heater.lastAlert);
@@ -72,15 +72,15 @@ namespace Navien.Tests
         [Fact]
         public void Celsius_and_half_degree_models_convert_and_round()
         {
-            NavienHeater celsius = Heater(3, "{ tempScale: 1, unitType: 2, modulationUse: 50, setPointMaximum: 166 }");
+            NavienHeater celsius = Heater(3, "{ tempScale: 1, unitType: 2, modulationUse: 1, setPointMinimum: 50, setPointMaximum: 166 }");
             SOLNOTECApplianceSetting setting = Setting(celsius, "temperature");
             Assert.Equal((25.0, 60.0, 0.5, "°C"), (setting.min, setting.max, setting.step, setting.units));
             celsius.setSettingValue("temperature", 47.3);
-            celsius.apply(JObject.Parse("{ operationBusy: 1, setTemperature: 90, outTemperature: 101 }"));
-            Assert.Equal((45.0, 50.5), (setting.value, celsius.temperature));
+            celsius.apply(JObject.Parse("{ operationBusy: 1, setTemperature: 90, outTemperature: 101, inTemperature: 40 }"));
+            Assert.Equal((45.0, 50.5, 20.0), (setting.value, celsius.temperature, celsius.inlet));
 
             // Models 49, 50 and 54 count half degrees Celsius under a Fahrenheit account.
-            NavienHeater halfDegree = Heater(50, "{ tempScale: 2, unitType: 2, modulationUse: 70, setPointMaximum: 120 }");
+            NavienHeater halfDegree = Heater(50, "{ tempScale: 2, unitType: 2, setPointMinimum: 70, setPointMaximum: 120 }");
             setting = Setting(halfDegree, "temperature");
             Assert.Equal((95.0, 140.0, 1.0, "°F"), (setting.min, setting.max, setting.step, setting.units));
             halfDegree.setSettingValue("temperature", 133);
@@ -97,7 +97,7 @@ namespace Navien.Tests
             Assert.Equal(182.0, Setting(Heater(3, "{ unitType: 1, modulationUse: 80, setPointMaximum: 182, operationRange: 1 }"), "temperature").max);
             Assert.Equal(182.0, Setting(Heater(3, "{ unitType: 6, modulationUse: 80, setPointMaximum: 182 }"), "temperature").max);
             // A reported minimum above the maximum is put in order.
-            SOLNOTECApplianceSetting inverted = Setting(Heater(3, "{ unitType: 1, modulationUse: 130, setPointMaximum: 120, operationRange: 1 }"), "temperature");
+            SOLNOTECApplianceSetting inverted = Setting(Heater(3, "{ unitType: 1, setPointMinimum: 130, setPointMaximum: 120, operationRange: 1 }"), "temperature");
             Assert.Equal((120.0, 130.0), (inverted.min, inverted.max));
             Assert.Null(Setting(Heater(3, "{ unitType: 3, setPointMaximum: 182 }"), "temperature"));
             Assert.Null(Setting(Heater(3, "{ unitType: 1, setPointMaximum: 0 }"), "temperature"));

@@ -117,8 +117,9 @@ namespace Navien.Tests
 
             Environment.SetEnvironmentVariable("CONTROL_SYSTEM_VERSION", "Neptune Core 2.8001.00123 (Dec 1 2026)");
             Assert.Equal("2.8001.00123", SOLNOTECHomeVersion.version());
-            Assert.True(SOLNOTECHomeVersion.atLeast(2, 7));
-            Assert.False(SOLNOTECHomeVersion.atLeast(2, 9));
+            // The minor is the whole number, 8001.
+            Assert.True(SOLNOTECHomeVersion.atLeast(2, 8001));
+            Assert.False(SOLNOTECHomeVersion.atLeast(2, 8002));
         }
 
         [Fact]
