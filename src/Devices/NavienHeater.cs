@@ -306,7 +306,6 @@ namespace SOLNOTEC.Devices
 
             this.scheduled = SOLNOTECNavien.sInt(js["onDemandUse"], 2) == 1;
             this.override_ = SOLNOTECNavien.sInt(js["operationMode"]) == 3;
-            var modulation = SOLNOTECNavien.sInt(js["modulationUse"]);
             var setPointMaximum_ = SOLNOTECNavien.sInt(js["setPointMaximum"]);
             var setPointMinimum = SOLNOTECNavien.sInt(js["setPointMinimum"]);
             // Two-stage units and a zero maximum get no setpoint setting at all.
@@ -405,7 +404,6 @@ namespace SOLNOTEC.Devices
             double outletTotal = 0;
             double flowTotal = 0;
             double inletTotal = 0;
-            double setPointTotal = 0;
             double hotShelfTotal = 0;
             double coolShelfTotal = 0;
             // Readings from each cascaded unit are summed and later averaged by count; the first
@@ -417,7 +415,6 @@ namespace SOLNOTEC.Devices
                     outletTotal += SOLNOTECNavien.sInt(value2["outTemperature"]);
                     flowTotal += SOLNOTECNavien.sInt(value2["flowRate"]);
                     inletTotal += SOLNOTECNavien.sInt(value2["inTemperature"]);
-                    setPointTotal += SOLNOTECNavien.sInt(value2["setTemperature"]);
                     hotShelfTotal += SOLNOTECNavien.sInt(value2["setPointLimitTemperature"]);
                     coolShelfTotal += SOLNOTECNavien.sInt(value2["setPointMinimumTemperature"]);
                     count++;
@@ -436,7 +433,6 @@ namespace SOLNOTEC.Devices
             {
                 outletTotal = SOLNOTECNavien.sInt(js["outTemperature"]);
                 inletTotal = SOLNOTECNavien.sInt(js["inTemperature"]);
-                setPointTotal = SOLNOTECNavien.sInt(js["setTemperature"]);
                 hotShelfTotal = SOLNOTECNavien.sInt(js["setPointLimitTemperature"]);
                 coolShelfTotal = SOLNOTECNavien.sInt(js["setPointMinimumTemperature"]);
                 count = 1;
