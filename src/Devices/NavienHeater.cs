@@ -39,31 +39,22 @@ namespace SOLNOTEC.Devices
         private bool hasHotButton_;
 
         public NavienUnit unit => unit_;
-        private void _unit(NavienUnit b) => unit_ = b;
 
         public int channel => channel_;
-        private void _channel(int b) => channel_ = b;
 
         public int unitCount => unitCount_;
-        private void _unitCount(int b) => unitCount_ = b;
 
         public int unitType => unitType_;
-        private void _unitType(int b) => unitType_ = b;
 
         public double setPoint => setPoint_;
-        private void _setPoint(double b) => setPoint_ = b;
 
         public double inlet => inlet_;
-        private void _inlet(double b) => inlet_ = b;
 
         public double flow => flow_;
-        private void _flow(double b) => flow_ = b;
 
         public double gas => gas_;
-        private void _gas(double b) => gas_ = b;
 
         public bool hasHotButton => hasHotButton_;
-        private void _hasHotButton(bool b) => hasHotButton_ = b;
 
 
         public NavienHeater(SOLNOTECNavien    account, 
@@ -72,8 +63,8 @@ namespace SOLNOTEC.Devices
                             string         id)
         {
             this.account = account;
-            this._unit(unit);
-            this._channel(channel);
+            this.unit_ = unit;
+            this.channel_ = channel;
 
             base.ID        = id;
             base.Name      = unit.name;
@@ -295,11 +286,11 @@ namespace SOLNOTEC.Devices
             this.isCelsius = SOLNOTECNavien.sInt(js["tempScale"], 2) == 1;
             // The unit count is held at one or more even when the reported value is zero or
             // negative.
-            _unitCount(Math.Max(1, SOLNOTECNavien.sInt(js["unitCount"], 1)));
+            this.unitCount_ = Math.Max(1, SOLNOTECNavien.sInt(js["unitCount"], 1));
 
             if (js["unitType"] != null)
             {
-                _unitType(SOLNOTECNavien.sInt(js["unitType"]));
+                this.unitType_ = SOLNOTECNavien.sInt(js["unitType"]);
             }
             this.Model = NavienHeater.sModelForCode(this.unitType);
             this.Name = this.unit.channels.Count > 1 ? $"{this.unit.name} {this.channel}" : this.unit.name;
@@ -372,7 +363,7 @@ namespace SOLNOTEC.Devices
 
             // hasHotButton follows recirculation support, not whether the hot-button setting
             // exists.
-            this._hasHotButton(recirculationUse == 1);
+            this.hasHotButton_ = recirculationUse == 1;
             return last != this.sPayload();
         }
 
@@ -390,14 +381,14 @@ namespace SOLNOTEC.Devices
 
             if (js["unitType"] != null)
             {
-                _unitType(SOLNOTECNavien.sInt(js["unitType"]));
+                this.unitType_ = SOLNOTECNavien.sInt(js["unitType"]);
             }
             this.Model = NavienHeater.sModelForCode(this.unitType);
 
             // "operationBusy" decides power state, status and the power setting together.
             var heating = SOLNOTECNavien.sInt(js["operationBusy"]) == 1;
             isOn = heating;
-            this._setPoint(this.sCelsiusWhole(SOLNOTECNavien.sInt(js["setTemperature"])));
+            this.setPoint_ = this.sCelsiusWhole(SOLNOTECNavien.sInt(js["setTemperature"]));
 
             var count = 0;
             string errorCode = String.Empty;
@@ -439,7 +430,7 @@ namespace SOLNOTEC.Devices
             }
 
             this.temperature = this.sCelsiusWhole(Math.Round(outletTotal / count));
-            this._inlet(this.sCelsiusWhole(Math.Round(inletTotal / count)));
+            this.inlet_ = this.sCelsiusWhole(Math.Round(inletTotal / count));
 
             var scaleTwo = this.unitType == 6 || this.unitType == 7 || this.unitType == 8 || this.unitType == 13 || this.unitType == 14 || this.unitType == 15 || this.unitType >= 20;
             // Scaled unit types report flow in tenths, so the value is multiplied by 10 before the
@@ -447,8 +438,8 @@ namespace SOLNOTEC.Devices
             var flowTotal_ = flowTotal * (scaleTwo ? 10 : 1);
             // 37.85 turns tenths of a litre per minute into gallons per minute: 378.5 becomes
             // 10.0.
-            this._flow(Math.Round(this.isCelsius ? flowTotal / 10 : flowTotal / 37.85, 1));
-            this._gas(Math.Round(this.isCelsius ? flowTotal_ : (flowTotal_ * 3.968)));
+            this.flow_ = Math.Round(this.isCelsius ? flowTotal / 10 : flowTotal / 37.85, 1);
+            this.gas_ = Math.Round(this.isCelsius ? flowTotal_ : (flowTotal_ * 3.968));
 
             // Any flow reading while busy counts as active; busy with no flow means space heating
             // only.
