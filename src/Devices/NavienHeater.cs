@@ -98,7 +98,7 @@ namespace SOLNOTEC.Devices
         /// Converts a raw device value to display units; raw values on the Celsius scale count half
         /// degrees, so a raw 120 is 60 C, or 140 F after conversion.
         /// </summary>
-        private double sCelsiusWhole(double value)
+        private double sFromRaw(double value)
         {
             if (this.isCelsius)
             {
@@ -116,10 +116,10 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>
-        /// Inverse of sCelsiusWhole, producing the raw integer the device expects: 60 C becomes
+        /// Inverse of sFromRaw, producing the raw integer the device expects: 60 C becomes
         /// 120, and on a Celsius-display model 140 F becomes 120.
         /// </summary>
-        private int sCelsiusHalf(double value)
+        private int sToRaw(double value)
         {
             if (this.isCelsius)
             {
@@ -297,12 +297,12 @@ namespace SOLNOTEC.Devices
 
             this.scheduled = SOLNOTECNavien.sInt(js["onDemandUse"], 2) == 1;
             this.override_ = SOLNOTECNavien.sInt(js["operationMode"]) == 3;
-            var setPointMaximum_ = SOLNOTECNavien.sInt(js["setPointMaximum"]);
+            var rawSetPointMaximum = SOLNOTECNavien.sInt(js["setPointMaximum"]);
             var setPointMinimum = SOLNOTECNavien.sInt(js["setPointMinimum"]);
             // Two-stage units and a zero maximum get no setpoint setting at all.
-            if (!this.sIsTwoStage() && setPointMaximum_ > 0)
+            if (!this.sIsTwoStage() && rawSetPointMaximum > 0)
             {
-                var setPointMaximum = this.sCelsiusWhole(setPointMaximum_);
+                var setPointMaximum = this.sFromRaw(rawSetPointMaximum);
                 if (!this.sIsScaledTwo())
                 {
                     // When the setpoint limit is on, the maximum is held at 43 C or 110 F;
@@ -320,13 +320,13 @@ namespace SOLNOTEC.Devices
                 this.sAddTemperatureSetting(
                     NavienHeater.cTemperature,
                     Props.Temperature,
-                    this.sCelsiusWhole(setPointMinimum),
+                    this.sFromRaw(setPointMinimum),
                     setPointMaximum).enabled = !scheduled;
             }
-            var shelfTemperature_ = SOLNOTECNavien.sInt(js["shelfTemperature"]);
+            var shelfTemperature = SOLNOTECNavien.sInt(js["shelfTemperature"]);
             // Space-heating settings apply only when a shelf temperature is reported and the unit
             // type isn't one of the water-heater-only types listed.
-            if (shelfTemperature_ > 0 &&
+            if (shelfTemperature > 0 &&
                 this.unitType != 1 &&
                 this.unitType != 4 &&
                 this.unitType != 9 &&
@@ -346,8 +346,8 @@ namespace SOLNOTEC.Devices
                 this.sAddTemperatureSetting(
                     NavienHeater.cHeatTemp,
                     Props.HeatTemperature,
-                    this.sCelsiusWhole(setPointMinimum),
-                    this.sCelsiusWhole(shelfTemperature_)).enabled = !override_ && !scheduled;
+                    this.sFromRaw(setPointMinimum),
+                    this.sFromRaw(shelfTemperature)).enabled = !override_ && !scheduled;
             }
 
             var recirculationUse = SOLNOTECNavien.sInt(js["recirculationUse"]);
@@ -386,9 +386,9 @@ namespace SOLNOTEC.Devices
             this.Model = NavienHeater.sModelForCode(this.unitType);
 
             // "operationBusy" decides power state, status and the power setting together.
-            var heating = SOLNOTECNavien.sInt(js["operationBusy"]) == 1;
-            isOn = heating;
-            this.setPoint_ = this.sCelsiusWhole(SOLNOTECNavien.sInt(js["setTemperature"]));
+            var busy = SOLNOTECNavien.sInt(js["operationBusy"]) == 1;
+            isOn = busy;
+            this.setPoint_ = this.sFromRaw(SOLNOTECNavien.sInt(js["setTemperature"]));
 
             var count = 0;
             string errorCode = String.Empty;
@@ -401,19 +401,19 @@ namespace SOLNOTEC.Devices
             // non-zero error code found is kept.
             if (js["unitInfo"]?["unitStatusList"] is JArray unitStatusList)
             {
-                foreach (var value2 in unitStatusList.OfType<JObject>())
+                foreach (var unitStatus in unitStatusList.OfType<JObject>())
                 {
-                    outletTotal += SOLNOTECNavien.sInt(value2["outTemperature"]);
-                    flowTotal += SOLNOTECNavien.sInt(value2["flowRate"]);
-                    inletTotal += SOLNOTECNavien.sInt(value2["inTemperature"]);
-                    hotShelfTotal += SOLNOTECNavien.sInt(value2["setPointLimitTemperature"]);
-                    coolShelfTotal += SOLNOTECNavien.sInt(value2["setPointMinimumTemperature"]);
+                    outletTotal += SOLNOTECNavien.sInt(unitStatus["outTemperature"]);
+                    flowTotal += SOLNOTECNavien.sInt(unitStatus["flowRate"]);
+                    inletTotal += SOLNOTECNavien.sInt(unitStatus["inTemperature"]);
+                    hotShelfTotal += SOLNOTECNavien.sInt(unitStatus["setPointLimitTemperature"]);
+                    coolShelfTotal += SOLNOTECNavien.sInt(unitStatus["setPointMinimumTemperature"]);
                     count++;
 
-                    var sError = SOLNOTECNavien.sInt(value2["errorCode"]);
-                    if (sError != 0 && errorCode.Length == 0)
+                    var unitError = SOLNOTECNavien.sInt(unitStatus["errorCode"]);
+                    if (unitError != 0 && errorCode.Length == 0)
                     {
-                        errorCode = sError.ToString();
+                        errorCode = unitError.ToString();
                     }
                 }
             }
@@ -429,24 +429,24 @@ namespace SOLNOTEC.Devices
                 count = 1;
             }
 
-            this.temperature = this.sCelsiusWhole(Math.Round(outletTotal / count));
-            this.inlet_ = this.sCelsiusWhole(Math.Round(inletTotal / count));
+            this.temperature = this.sFromRaw(Math.Round(outletTotal / count));
+            this.inlet_ = this.sFromRaw(Math.Round(inletTotal / count));
 
             var scaleTwo = this.unitType == 6 || this.unitType == 7 || this.unitType == 8 || this.unitType == 13 || this.unitType == 14 || this.unitType == 15 || this.unitType >= 20;
             // Scaled unit types report flow in tenths, so the value is multiplied by 10 before the
             // gas-use conversion.
-            var flowTotal_ = flowTotal * (scaleTwo ? 10 : 1);
+            var scaledFlow = flowTotal * (scaleTwo ? 10 : 1);
             // 37.85 turns tenths of a litre per minute into gallons per minute: 378.5 becomes
             // 10.0.
             this.flow_ = Math.Round(this.isCelsius ? flowTotal / 10 : flowTotal / 37.85, 1);
-            this.gas_ = Math.Round(this.isCelsius ? flowTotal_ : (flowTotal_ * 3.968));
+            this.gas_ = Math.Round(this.isCelsius ? scaledFlow : (scaledFlow * 3.968));
 
             // Any flow reading while busy counts as active; busy with no flow means space heating
             // only.
-            status = !heating ? SOLNOTECApplianceStatus.idle : ((outletTotal > 0 || flowTotal > 0) ? SOLNOTECApplianceStatus.active : SOLNOTECApplianceStatus.heating);
-            statusText = !heating ? "Standby" : ((flowTotal > 0) ? Props.HotButton : (outletTotal > 0) ? "DHW" : "Call For Heat");
+            status = !busy ? SOLNOTECApplianceStatus.idle : ((outletTotal > 0 || flowTotal > 0) ? SOLNOTECApplianceStatus.active : SOLNOTECApplianceStatus.heating);
+            statusText = !busy ? "Standby" : ((flowTotal > 0) ? Props.HotButton : (outletTotal > 0) ? "DHW" : "Call For Heat");
             // The power setting is added in the constructor, so this lookup always finds it.
-            this.sSetting(cPower).isOn = heating;
+            this.sSetting(cPower).isOn = busy;
 
             var temperature = this.sSetting(cTemperature);
             if (temperature != null)
@@ -469,24 +469,22 @@ namespace SOLNOTEC.Devices
             var heatTemp = this.sSetting(cHeatTemp);
             if (heatTemp != null)
             {
-                heatTemp.value = this.sCelsiusWhole(
+                heatTemp.value = this.sFromRaw(
                     SOLNOTECNavien.sInt(js["heatSetTemperature"])
                 );
             }
 
-            string unit;
-            unit = isCelsius ? ProsCelsius.Celsius : ProsCelsius.Farenheit;
-            var inlet_object = new List<string> {
-                $"{Props.InTemp}: {inlet.ToString("0.#", CultureInfo.InvariantCulture)}{unit}",
+            string degrees = isCelsius ? ProsCelsius.Celsius : ProsCelsius.Farenheit;
+            var details = new List<string> {
+                $"{Props.InTemp}: {inlet.ToString("0.#", CultureInfo.InvariantCulture)}{degrees}",
                 $"{Props.DhwFlow}: {flow.ToString("0.0", CultureInfo.InvariantCulture)} {(this.isCelsius ? Props.LPerMin : Props.GPerMin)}",
                 $"{Props.GasUsage}: {gas.ToString("0", CultureInfo.InvariantCulture)} {(this.isCelsius ? Props.CubicMetresPerHour : Props.CubicFeetPerHour)}"
             };
 
-            var details = inlet_object;
             if (heatTemp != null)
             {
-                details.Add($"{Props.HeatOutTemp}: {this.sCelsiusWhole(Math.Round(hotShelfTotal / count)).ToString("0.#", CultureInfo.InvariantCulture)}{unit}");
-                details.Add($"{Props.CoolOutTemp}: {this.sCelsiusWhole(Math.Round(coolShelfTotal / count)).ToString("0.#", CultureInfo.InvariantCulture)}{unit}");
+                details.Add($"{Props.HeatOutTemp}: {this.sFromRaw(Math.Round(hotShelfTotal / count)).ToString("0.#", CultureInfo.InvariantCulture)}{degrees}");
+                details.Add($"{Props.CoolOutTemp}: {this.sFromRaw(Math.Round(coolShelfTotal / count)).ToString("0.#", CultureInfo.InvariantCulture)}{degrees}");
             }
 
             if (errorCode.Length > 0)
@@ -550,23 +548,23 @@ namespace SOLNOTEC.Devices
             }
 
             // Disabled settings, for example during a schedule, silently ignore value changes.
-            var setting_ = this.sSetting(id);
-            if (setting_ == null || !setting_.enabled)
+            var setting = this.sSetting(id);
+            if (setting == null || !setting.enabled)
             {
                 return;
             }
 
-            var set = Math.Min(setting_.max, Math.Max(setting_.min, value));
+            var set = Math.Min(setting.max, Math.Max(setting.min, value));
             if (id == NavienHeater.cTemperature)
             {
                 // The value is clamped again after rounding because rounding can push it past the
                 // range, as 133 rounding up to 135 when the maximum is 134.
-                set = Math.Min(setting_.max, Math.Max(setting_.min, this.sRound(set)));
-                account.setRecirculationTemp(this, this.sCelsiusHalf(set));
+                set = Math.Min(setting.max, Math.Max(setting.min, this.sRound(set)));
+                account.setRecirculationTemp(this, this.sToRaw(set));
                 return;
             }
 
-            account.setHeatTemp(this, this.sCelsiusHalf(set));
+            account.setHeatTemp(this, this.sToRaw(set));
 
         }
 
