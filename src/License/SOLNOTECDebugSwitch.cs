@@ -21,12 +21,10 @@ namespace SOLNOTEC.License
         private SOLNOTECLogger _logger = new SOLNOTECLogger();
 
         public SOLNOTECLogger Logger => _logger;
-        private void _logger_(SOLNOTECLogger b) => _logger = b;
 
         private bool _isOn = false;
 
         public bool isOn => _isOn;
-        private void _isOn_(bool b) => _isOn = b;
 
         private Assembly _driverAssembly;
         private string _driverModule;
@@ -35,7 +33,6 @@ namespace SOLNOTEC.License
         private string _driverVersion = "0.0.0";
 
         public string driverVersion => _driverVersion;
-        private void _driverVersion_(string b) => _driverVersion = b;
 
         private SOLNOTECFileFlag flag;
         private SOLNOTECFileFlag flagRoot;
@@ -49,7 +46,7 @@ namespace SOLNOTEC.License
             this._isLocalDebugging = atStart;
 
             // Set directly so that onChanged is not raised for the starting state.
-            this._isOn_(atStart);
+            this._isOn = atStart;
 
             if (this.isOn)
             {
@@ -69,12 +66,12 @@ namespace SOLNOTEC.License
         public void Start()
         {
             string name = this._driverAssembly.GetName().Name;
-            this._driverVersion_(SOLNOTECLicenseFiles.driverVersion(this._driverAssembly));
+            this._driverVersion = SOLNOTECLicenseFiles.driverVersion(this._driverAssembly);
             // If the version lookup returns an empty string, the default "0.0.0" is put back so
             // console messages still show a version.
             if (this.driverVersion == String.Empty)
             {
-                this._driverVersion_("0.0.0");
+                this._driverVersion = "0.0.0";
             }
 
             this.onConsole?.Invoke($"Starting debug switch for {name}");
@@ -120,7 +117,7 @@ namespace SOLNOTEC.License
 
             CrestronConsole.PrintLine($"{this._driverModule} {this.driverVersion} is now {(value ? "on" : "off")}");
 
-            this._isOn_(value);
+            this._isOn = value;
             // Turning debug off leaves the logger running; it is stopped only in Dispose.
             if (value)
             {
@@ -141,7 +138,7 @@ namespace SOLNOTEC.License
             }
         }
 
-        private void sOnException(string a, Exception e) => onException?.Invoke(a, e);
+        private void sOnException(string context, Exception e) => onException?.Invoke(context, e);
 
         private void sOnChanged(bool _) => sUpdate();
 

@@ -32,38 +32,6 @@ namespace SOLNOTEC.Support
 
         }
 
-
-
-        private HttpListener GetListener()
-        {
-            return listener;
-        }
-
-        private void SetListener(HttpListener value)
-        {
-            listener = value;
-        }
-
-        private PCQueue<string> GetQueue()
-        {
-            return queue;
-        }
-
-        private void SetQueue(PCQueue<string> value)
-        {
-            queue = value;
-        }
-
-        private Thread GetWorker()
-        {
-            return worker;
-        }
-
-        private void SetWorker(Thread value)
-        {
-            worker = value;
-        }
-
         public bool IsSupported
         {
             get { return HttpListener.IsSupported; }
@@ -77,7 +45,7 @@ namespace SOLNOTEC.Support
         {
             get
             {
-                HttpListener current = GetListener();
+                HttpListener current = listener;
                 try { return current != null && current.IsListening; }
                 catch { return false; }
             }
@@ -115,9 +83,9 @@ namespace SOLNOTEC.Support
                 Thread newWorker = new Thread(() => ListenLoop(newListener, newQueue)) {IsBackground = true, Name = ai.hl(-1979851291) + url};
                 lock (syncRoot)
                 {
-                    SetListener(newListener);
-                    SetQueue(newQueue);
-                    SetWorker(newWorker);
+                    listener = newListener;
+                    queue = newQueue;
+                    worker = newWorker;
                 }
 
                 // Started only after the fields are published, so UnLink from another thread
@@ -192,12 +160,12 @@ namespace SOLNOTEC.Support
             Thread        oldWorker;
             lock (syncRoot)
             {
-                oldListener = GetListener();
-                oldQueue = GetQueue();
-                oldWorker = GetWorker();
-                SetListener(null);
-                SetQueue(null);
-                SetWorker(null);
+                oldListener = listener;
+                oldQueue = queue;
+                oldWorker = worker;
+                listener = null;
+                queue = null;
+                worker = null;
             }
 
             if (oldListener == null && oldQueue == null && oldWorker == null)
