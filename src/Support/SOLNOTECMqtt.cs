@@ -92,22 +92,22 @@ namespace SOLNOTEC.Support
                 // Date and time strings come from one instant so the credential scope and signed
                 // date always agree.
                 var now = DateTime.UtcNow;
-                string date = now.ToString(ai.hl(-1979852486));
-                string time = now.ToString(ai.hl(-1979852511));
-                string scope = time + ai.hl(-1979927506) + region + ai.hl(-1979852528);
+                string amzDate = now.ToString(ai.hl(-1979852486));
+                string dateStamp = now.ToString(ai.hl(-1979852511));
+                string scope = dateStamp + ai.hl(-1979927506) + region + ai.hl(-1979852528);
                 string credential = ai.hl(-1979852427) +
                                     Uri.EscapeDataString(accessKey + ai.hl(-1979927506) + scope) +
-                                    ai.hl(-1979852366) + date + ai.hl(-1979852383);
+                                    ai.hl(-1979852366) + amzDate + ai.hl(-1979852383);
                 string canonical = ai.hl(-1979852415) + credential +
                                    ai.hl(-1979852298) + host +
                                    ai.hl(-1979852317) +
                                    ToHex(Sha256(string.Empty));
-                string stringToSign = ai.hl(-1979852323) + date +
+                string stringToSign = ai.hl(-1979852323) + amzDate +
                              ai.hl(-1979860727) + scope +
                              ai.hl(-1979860727) + ToHex(Sha256(canonical));
                 // SigV4 key chain: the secret is hashed in turn with the day, region, service and
                 // terminator to give the signing key.
-                var   signingKey = HmacSha256(HmacSha256(HmacSha256(HmacSha256(Encoding.UTF8.GetBytes(ai.hl(-1979852347) + secretKey), time), region),
+                var   signingKey = HmacSha256(HmacSha256(HmacSha256(HmacSha256(Encoding.UTF8.GetBytes(ai.hl(-1979852347) + secretKey), dateStamp), region),
                     ai.hl(-1979857360)), ai.hl(-1979857381));
                 string signature     = ToHex(HmacSha256(signingKey, stringToSign));
                 string url     = ai.hl(-1979857394) + host + ai.hl(-1979857285) + credential +
@@ -193,7 +193,7 @@ namespace SOLNOTEC.Support
                     WriteUInt16(body, NextPacketId());
                     WriteString(body, topic);
                     body.WriteByte((byte) (qos > 0 ? 1 : 0));
-                    ws.SendBytes(BuildPacket((byte) 0x82, body.ToArray()));
+                    ws.SendBytes(BuildPacket(0x82, body.ToArray()));
                 }
 
                 return true;
@@ -521,15 +521,15 @@ namespace SOLNOTEC.Support
         private void OnError(CPLLCWS ws, string message)
         {
             onConsole?.Invoke(ai.hl(-1979857479) + message);
-            bool disconnecting;
+            bool afterConnect;
             lock (syncRoot)
             {
-                disconnecting = connectSent;
+                afterConnect = connectSent;
             }
 
             // After CONNECT is sent, errors are left to the close or ping timeout paths instead of
             // shutting down here.
-            if (!disconnecting)
+            if (!afterConnect)
                 Shutdown(ws, ai.hl(-1979857489) + message);
         }
 
